@@ -1,0 +1,18 @@
+using log4net;
+
+namespace jp.co.obronex.clientApp.foundation.logger
+{
+    public class Logger
+    {
+        public const string EXCEPTION_DETECTED = "[Exception detected]";
+
+        public const string NOT_FOUND = "[Not Found]";
+
+        public const string DUPLICATE = "[Duplicate]";
+
+        /// <summary>
+        /// DeclaringType resolves to Logger, so all callers share one log channel.
+        /// </summary>
+        public static readonly ILog Output = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+    }
+}
