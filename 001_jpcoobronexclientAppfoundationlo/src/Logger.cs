@@ -1,5 +1,8 @@
 using log4net;
 
+// log4net.config beside the running exe sets where and how the log is written.
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config", Watch = true)]
+
 namespace jp.co.obronex.clientApp.foundation.logger
 {
     public class Logger

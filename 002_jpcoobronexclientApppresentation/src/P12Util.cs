@@ -19,10 +19,9 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             string serialNum = string.Empty;
             try
             {
-                var cert = new X509Certificate2();
                 // PersistKeySet keeps the private key after this object is gone, and UserKeySet
                 // stores it under the current user rather than the machine.
-                cert.Import(p12Data, passwd, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
+                var cert = new X509Certificate2(p12Data, passwd, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
 
                 var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
@@ -67,8 +66,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             Logger.Output.Info("start.");
             try
             {
-                var cert = new X509Certificate2();
-                cert.Import(cerData);
+                var cert = new X509Certificate2(cerData);
 
                 // Windows may ask the user to confirm an addition to the current user's Root
                 // store.

@@ -27,11 +27,10 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
 
             try
             {
-                X509Certificate2 x509 = new X509Certificate2();
                 // UserKeySet puts the private key in the user's key store, not the machine's.
                 // PersistKeySet keeps the key after this object is released, so the certificate
                 // added below stays usable with its key.
-                x509.Import(p12Data, passwd, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
+                X509Certificate2 x509 = new X509Certificate2(p12Data, passwd, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
 
                 // 証明書ストアを開く
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -85,9 +84,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
         {
             try
             {
-                X509Certificate2 x509 = new X509Certificate2();
                 // The certificate data is imported without a password.
-                x509.Import(cerData);
+                X509Certificate2 x509 = new X509Certificate2(cerData);
 
                 // 証明書ストアを開く
                 X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
