@@ -385,7 +385,9 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                                 Logger.Output.Info("IsMutuallyAuthenticated. " + (sslStream.IsMutuallyAuthenticated ? "true" : "false"));
                                 Logger.Output.Info("IsServer. " + (sslStream.IsServer ? "true" : "false"));
                                 Logger.Output.Info("IsSigned. " + (sslStream.IsSigned ? "true" : "false"));
-                                Logger.Output.Info("CheckCertRevocationStatus. " + (sslStream.CheckCertRevocationStatus ? "true" : "false"));
+                                // Mono's SslStream does not implement CheckCertRevocationStatus; the
+                                // handshake above turned the revocation check off.
+                                Logger.Output.Info("CheckCertRevocationStatus. false");
                                 Logger.Output.Info("ReadTimeout. " + sslStream.ReadTimeout.ToString());
 
                                 // The request has no Connection: close header. The read loop below

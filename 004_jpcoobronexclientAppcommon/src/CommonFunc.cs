@@ -75,7 +75,7 @@ namespace jp.co.obronex.clientApp.common
             for (int i = 1; i < nums.Length; i++)
             {
                 // On a tie the earlier element is kept.
-                max = max.CompareTo(nums[i]) > 0 ? max : nums[i];
+                max = max.CompareTo(nums[i]) >= 0 ? max : nums[i];
             }
             return max;
         }

@@ -50,12 +50,14 @@ namespace P12ServerStandIn
                 _proxyAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes(args[2] + ":" + args[3]));
             }
 
+            // Each start's CA has a name of its own: Mono's trust store files a CA under its name.
+            string caName = "CN=P12ServerStandIn CA " + DateTime.UtcNow.Ticks;
             var caKey = new RSACryptoServiceProvider(2048);
-            byte[] ca = MakeCertificate("CN=P12ServerStandIn CA", caKey, "CN=P12ServerStandIn CA", caKey, true, null);
+            byte[] ca = MakeCertificate(caName, caKey, caName, caKey, true, null);
             foreach (string host in new[] { ISSUE_HOST, VERIFY_HOST })
             {
                 var key = new RSACryptoServiceProvider(2048);
-                byte[] der = MakeCertificate("CN=" + host, key, "CN=P12ServerStandIn CA", caKey, false, host);
+                byte[] der = MakeCertificate("CN=" + host, key, caName, caKey, false, host);
                 _serverCerts[host] = new X509Certificate2(MakePkcs12(der, key, "standin"), "standin");
             }
 
