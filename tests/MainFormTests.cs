@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using jp.co.obronex.clientApp.common;
 using jp.co.obronex.clientApp.presentation.p12Installer;
 using Xunit;
 
@@ -83,14 +81,7 @@ namespace Tests
             AssertShown(true, "lblStep1", "txtInstKey1", "txtInstKey2", "txtInstKey3", "txtInstKey4", "txtInstKey5");
             AssertShown(false, STEP2.Concat(STEP3).Concat(new[] { "txtPacUrl" }).ToArray());
 
-            string log = string.Concat(Directory.GetFiles(Path.Combine(CommonFunc.GetAppRootDir(), "log"), "*.log").Select(f =>
-            {
-                using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                {
-                    return reader.ReadToEnd();
-                }
-            }));
-            Assert.Contains("[SystemInfo]", log);
+            Assert.Contains("[SystemInfo]", Log.Read());
         }
 
         [Fact]

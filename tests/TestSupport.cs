@@ -48,6 +48,23 @@ namespace Tests
         }
     }
 
+    static class Log
+    {
+        /// <summary>The *.log files in log/ beside the running exe, as the About tab zips them.</summary>
+        public static string Read()
+        {
+            var sb = new StringBuilder();
+            foreach (string file in Directory.GetFiles(Path.Combine(jp.co.obronex.clientApp.common.CommonFunc.GetAppRootDir(), "log"), "*.log"))
+            {
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    sb.Append(reader.ReadToEnd());
+                }
+            }
+            return sb.ToString();
+        }
+    }
+
     static class Priv
     {
         public static T Get<T>(object o, string name)
