@@ -7,15 +7,14 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${1:-18080}
-ca=${TMPDIR:-/tmp}/p12-standin-ca.crt
+ca=$(mktemp "${TMPDIR:-/tmp}/p12-standin-ca.XXXXXX.crt")
 
 dotnet build 003_jpcoobronexclientApppresentation/P12InstallerForms.csproj -v q -nologo
 dotnet build stubs/P12ServerStandIn/P12ServerStandIn.csproj -v q -nologo
 
-rm -f "$ca"
 mono stubs/P12ServerStandIn/bin/Debug/net48/P12ServerStandIn.exe "$port" "$ca" &
 standin=$!
-trap 'kill $standin 2>/dev/null || true' EXIT
+trap 'kill $standin 2>/dev/null || true; rm -f "$ca"' EXIT
 for _ in $(seq 100); do [ -s "$ca" ] && break; sleep 0.2; done
 cert-sync --quiet --user "$ca"
 
