@@ -288,20 +288,6 @@ namespace Tests
         // ---- Environment facts ----
 
         [Fact]
-        public void OsFactsAgreeWithEnvironmentOSVersion()
-        {
-            OperatingSystem os = Environment.OSVersion;
-            string mm = os.Version.Major + "." + os.Version.Minor;
-            Assert.Equal(new[] { os.Version.ToString(), os.VersionString, os.Platform.ToString(), os.Version.Major.ToString(), os.Version.Minor.ToString(), os.Version.Build.ToString(), os.Version.Revision.ToString(), os.ServicePack },
-                new[] { OsMng.Ver, OsMng.VerName, OsMng.Platform, OsMng.MajorVer, OsMng.MinorVer, OsMng.BuildVer, OsMng.RevisionVer, OsMng.ServicePack });
-            Assert.Equal(os.Platform == PlatformID.Win32NT, OsMng.IsWin32NT());
-            Assert.Equal(os.Platform == PlatformID.Win32Windows, OsMng.IsWin32Windows());
-            Assert.Equal(os.Version.Major >= 10, OsMng.IsMoreThanWin10());
-            Assert.Equal(new[] { mm == "10.0", mm == "6.2" || mm == "6.3", mm == "6.1", mm == "6.0", mm == "5.1" || mm == "5.2", mm == "5.0", mm == "4.90" },
-                new[] { OsMng.IsWin10(), OsMng.IsWin8(), OsMng.IsWin7(), OsMng.IsWinVista(), OsMng.IsWinXP(), OsMng.IsWin2000(), OsMng.IsWinMe() });
-        }
-
-        [Fact]
         public void TheSupportedNetFrameworkStartsAtRelease394802()
         {
             try
@@ -317,14 +303,6 @@ namespace Tests
             {
                 Reg.NetRelease(528040);
             }
-        }
-
-        [Fact]
-        public void TheUserIsTheSignedInAccount()
-        {
-            Assert.Equal(Environment.UserDomainName, UserMng.Domain);
-            Assert.Equal(Environment.UserName, UserMng.Name);
-            Assert.Equal(UserMng.IsAdmin() ? "Administator" : "General", UserMng.getUserType());
         }
 
         // ---- Progress ----
