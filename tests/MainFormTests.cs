@@ -77,11 +77,12 @@ namespace Tests
         [Fact]
         public void StartShowsStep1AloneAndLogsTheSystemInfo()
         {
+            int logged = Log.Read().Length;
             Start();
             AssertShown(true, "lblStep1", "txtInstKey1", "txtInstKey2", "txtInstKey3", "txtInstKey4", "txtInstKey5");
             AssertShown(false, STEP2.Concat(STEP3).Concat(new[] { "txtPacUrl" }).ToArray());
 
-            Assert.Contains("[SystemInfo]", Log.Read());
+            Assert.Contains("[SystemInfo]", Log.Read().Substring(logged));
         }
 
         [Fact]

@@ -50,11 +50,16 @@ namespace Tests
 
     static class Log
     {
-        /// <summary>The *.log files in log/ beside the running exe, as the About tab zips them.</summary>
+        /// <summary>The *.log files in log/ beside the running exe, as the About tab zips them; empty before the first line is logged.</summary>
         public static string Read()
         {
             var sb = new StringBuilder();
-            foreach (string file in Directory.GetFiles(Path.Combine(jp.co.obronex.clientApp.common.CommonFunc.GetAppRootDir(), "log"), "*.log"))
+            string dir = Path.Combine(jp.co.obronex.clientApp.common.CommonFunc.GetAppRootDir(), "log");
+            if (!Directory.Exists(dir))
+            {
+                return string.Empty;    // nothing logged yet
+            }
+            foreach (string file in Directory.GetFiles(dir, "*.log"))
             {
                 using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
