@@ -88,6 +88,7 @@ namespace Tests
     {
         public readonly int Port;
         private readonly Process _process;
+        private readonly string _caFile;
 
         public StandIn() : this(null, null) { }
 
@@ -104,12 +105,12 @@ namespace Tests
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            string ca = Path.Combine(Path.GetTempPath(), "p12-standin-" + Port + ".crt");
-            File.Delete(ca);
+            // A file of this stand-in's own, empty until the stand-in listens and writes its CA.
+            _caFile = Path.GetTempFileName();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "P12ServerStandIn.exe");
-            _process = Start("mono", exe + " " + Port + " " + ca + (user != null ? " " + user + " " + password : ""));
-            for (int i = 0; i < 150 && !File.Exists(ca); i++) Thread.Sleep(200);
-            Start("cert-sync", "--quiet --user " + ca).WaitForExit();
+            _process = Start("mono", exe + " " + Port + " " + _caFile + (user != null ? " " + user + " " + password : ""));
+            for (int i = 0; i < 150 && new FileInfo(_caFile).Length == 0; i++) Thread.Sleep(200);
+            Start("cert-sync", "--quiet --user " + _caFile).WaitForExit();
         }
 
         private static Process Start(string file, string args)
@@ -124,6 +125,7 @@ namespace Tests
         {
             _process.Kill();
             _process.WaitForExit();
+            File.Delete(_caFile);
         }
     }
 
