@@ -131,6 +131,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 {
                     Logger.Output.Info("Close.");
                     this.Close();
+                    return;
                 }
 
                 //プロキシ情報を取得
@@ -175,6 +176,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     MessageForm.ShowDialog(this, "エラー", _msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     Close();
+                    return;
                 }
 
                 // ユーザがローカルのAdministratorsグループに属する場合、管理者アカウントでログインしていると思われる
@@ -365,14 +367,15 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     // shown above is drawn before the work starts.
                     await Task.Delay(2000);
 
-                    // The random part of a temp file name gives a work folder name unlikely to
-                    // clash, for example "tmp1A2B.tmp" becomes "tmp1A2B_log".
+                    // A random file name, which makes no file, gives a work folder name unlikely
+                    // to clash, for example "w143kxnu.idb" becomes "w143kxnu_log".
                     string workDirName =
-                        Path.GetFileNameWithoutExtension(Path.GetTempFileName()) +
+                        Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) +
                         "_log";
 
                     // The zip is built from a copy placed under the application root rather than
-                    // from the live log folder. The copy is removed once the zip is written.
+                    // from the live log folder. The copy is removed afterwards, also when copying or
+                    // zipping fails.
                     string tempDir = Path.Combine(CommonFunc.GetAppRootDir(), workDirName);
                     // The paths are copied into locals before Task.Run, because WPF controls such
                     // as AboutLogDir can only be read on the UI thread.
@@ -381,30 +384,38 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
 
                     await Task.Run(() =>
                     {
-                        // 一時ディレクトリ作成
-                        CommonFunc.CreateDir(tempDir);
-
-                        // ログディレクトリを一時ディレクトリにコピー
-                        CommonFunc.CopyDir(srcPath, tempDir);
-
-                        // ダウンロード先に同名でzipファイルが存在する場合は削除
-                        if (File.Exists(zipDirFileName))
+                        try
                         {
-                            File.Delete(zipDirFileName);
+                            // 一時ディレクトリ作成
+                            CommonFunc.CreateDir(tempDir);
+
+                            // ログディレクトリを一時ディレクトリにコピー
+                            CommonFunc.CopyDir(srcPath, tempDir);
+
+                            // ダウンロード先に同名でzipファイルが存在する場合は削除
+                            if (File.Exists(zipDirFileName))
+                            {
+                                File.Delete(zipDirFileName);
+                            }
+
+                            // zipディレクトリファイル
+                            StringBuilder zipExt = new StringBuilder();
+                            zipExt.Append(".log");
+                            FastZip zip = new FastZip();
+                            // Recurse is true and the directory filter is null, so all subfolders of
+                            // the copy are searched. FastZip treats the file filter as a regular
+                            // expression matched anywhere in the name, so ".log" also takes names such
+                            // as "app.log.1".
+                            zip.CreateZip(zipDirFileName, tempDir, true, zipExt.ToString(), null);
                         }
-
-                        // zipディレクトリファイル
-                        StringBuilder zipExt = new StringBuilder();
-                        zipExt.Append(".log");
-                        FastZip zip = new FastZip();
-                        // Recurse is true and the directory filter is null, so all subfolders of
-                        // the copy are searched. FastZip treats the file filter as a regular
-                        // expression matched anywhere in the name, so ".log" also takes names such
-                        // as "app.log.1".
-                        zip.CreateZip(zipDirFileName, tempDir, true, zipExt.ToString(), null);
-
-                        // コピーしたディレクトリ削除
-                        CommonFunc.DeleteDir(new DirectoryInfo(tempDir));
+                        finally
+                        {
+                            // コピーしたディレクトリ削除（失敗した場合も）
+                            if (Directory.Exists(tempDir))
+                            {
+                                CommonFunc.DeleteDir(new DirectoryInfo(tempDir));
+                            }
+                        }
                     });
                 }
             }
