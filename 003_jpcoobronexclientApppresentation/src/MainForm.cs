@@ -81,6 +81,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 				if (!_p.Init()) {
 					Logger.Output.Info("Close.");
 					Close();
+					return;
 				}
 				
 				// プロキシの設定を取得

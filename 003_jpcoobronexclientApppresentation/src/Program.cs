@@ -52,8 +52,13 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             try
             {
                 Logger.Output.Info("start.");
-                // An exception thrown while constructing MainForm is caught below.
-                Application.Run(new MainForm());
+                // An exception thrown while constructing MainForm is caught below. A form that
+                // closed itself while being constructed is already disposed and is not run.
+                MainForm form = new MainForm();
+                if (!form.IsDisposed)
+                {
+                    Application.Run(form);
+                }
             }
             catch (Exception e)
             {
