@@ -81,10 +81,10 @@ namespace jp.co.obronex.clientApp.common
         /// <summary>ファクトリメソッド（テンポラリ）</summary>
         public static AppNamespace GetTmpInstance()
         {
-            // This result is not cached. GetTempFileName creates a zero-byte file in the temp
-            // folder, and its name gives a new namespace on every call. The path is forced
-            // absolute, so this work area stays on this PC even in network mode.
-            return new AppNamespace(Path.GetFileNameWithoutExtension(Path.GetTempFileName()), true);
+            // This result is not cached. GetRandomFileName makes no file, and its name gives a
+            // new namespace on every call. The path is forced absolute, so this work area stays
+            // on this PC even in network mode.
+            return new AppNamespace(Path.GetFileNameWithoutExtension(Path.GetRandomFileName()), true);
         }
 
         /// <summary>ファクトリメソッド（再特定患者IDの取得）</summary>
@@ -182,9 +182,9 @@ namespace jp.co.obronex.clientApp.common
         /// <summary>各アプリケーション用ルート内ファイル（テンポラリ）</summary>
         public static string GetAppTmpDirFileName()
         {
-            // Only the temp file's name is reused. The zero-byte file itself stays in the temp
-            // folder, and the returned path is always in the local app folder.
-            return GetAppDir(true, true, true) + Path.GetFileName(Path.GetTempFileName());
+            // Only a random file name is taken; no file is made in the temp folder, and the
+            // returned path is always in the local app folder.
+            return GetAppDir(true, true, true) + Path.GetFileName(Path.GetRandomFileName());
         }
 
         /// <summary>バックアップ出力ディレクトリ</summary>
