@@ -9,7 +9,7 @@ cd "$(dirname "$0")/.."
 port=${1:-18080}
 ca=$(mktemp "${TMPDIR:-/tmp}/p12-standin-ca.XXXXXX.crt")
 
-dotnet build 003_jpcoobronexclientApppresentation/P12InstallerForms.csproj -v q -nologo
+dotnet build P12InstallerForms/P12InstallerForms.csproj -v q -nologo
 dotnet build stubs/P12ServerStandIn/P12ServerStandIn.csproj -v q -nologo
 
 mono stubs/P12ServerStandIn/bin/Debug/net48/P12ServerStandIn.exe "$port" "$ca" &
@@ -23,7 +23,7 @@ csharp -e 'var k = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion
 Microsoft.Win32.Registry.SetValue(k, "ProxyEnable", 1, Microsoft.Win32.RegistryValueKind.DWord);
 Microsoft.Win32.Registry.SetValue(k, "ProxyServer", "127.0.0.1:'"$port"'");'
 
-cd 003_jpcoobronexclientApppresentation/bin/Debug/net48
+cd P12InstallerForms/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then
     MONO_IOMAP=all mono ./obronex証明書インストール.exe
 else

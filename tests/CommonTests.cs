@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The common library (004) and the logger (001), under Mono with MONO_IOMAP=all.</summary>
+    /// <summary>The common library and the logger, under Mono with MONO_IOMAP=all.</summary>
     public class CommonTests : IDisposable
     {
         static readonly string INI = CommonFunc.GetThisDirName(true) + AppSettings.NET_INST_MODE_FILE_NAME;
