@@ -207,8 +207,8 @@ namespace jp.co.obronex.clientApp.common
         public static string GetRelativeBaseDirName()
         {
             // This is the parent of the executable's folder plus ".property", e.g. an executable
-            // in X\.program gives X\.property. The literal has to match Config.NW_DIR_PROPERTY.
-            return Path.GetDirectoryName(GetThisDirName()) + @"\" + ".property";
+            // in X\.program gives X\.property.
+            return Path.GetDirectoryName(GetThisDirName()) + @"\" + Config.NW_DIR_PROPERTY;
         }
 
         /// <summary>AppNamespace：アプリ用サブディレクトリ名（メジャーバージョン番号込）</summary>

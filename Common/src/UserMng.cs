@@ -68,7 +68,7 @@ namespace jp.co.obronex.clientApp.common
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 
                 return false;
             }
@@ -108,7 +108,7 @@ namespace jp.co.obronex.clientApp.common
                 }
                 catch (Exception ex)
                 {
-                    Logger.Output.Fatal("[Exception detected]", ex);
+                    Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                     Logger.Output.Info("----------");
                     Logger.Output.Info("※このログより前に出力されている実行環境ログを確認して、現在のWindowsアカウントがADアカウントであることを確認してから以下のメッセージを呼んでください。");
                     Logger.Output.Info("Active Directory の プリンシパルサーバー(ドメインコントローラー) に接続できず、現在のWindowsアカウントの資格情報が取得できませんでした。");

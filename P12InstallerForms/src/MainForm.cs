@@ -122,7 +122,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 					MessageBox.Show(".NETFramework4.5 以上が必要です。", "WARNING", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -201,7 +201,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 					_HideInstallButton();					
 				}				
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -214,7 +214,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 			try {
 				_VerifyAllLicenseText();
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -299,7 +299,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 					_EnableProxy();
 				}
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -465,7 +465,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 				btnFin.Focus();
 					
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -489,7 +489,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 				txtStatus.Text= string.Empty;
 				txtStatus.Update();
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}
@@ -498,7 +498,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 			try {
 				Close();
 			} catch(Exception ex) {
-				Logger.Output.Fatal("[Exception detected]", ex);
+				Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
 				throw ex;
 			}
 		}

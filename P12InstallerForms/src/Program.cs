@@ -62,7 +62,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception e)
             {
-                Logger.Output.Fatal("[Exception detected]", e);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, e);
                 System.Console.Error.Write("A thread exception occurred!");
             }
             finally
@@ -79,7 +79,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             {
                 if( e.Exception != null )
                 {
-                    Logger.Output.Fatal( "[Exception detected]", e.Exception );
+                    Logger.Output.Fatal( Logger.EXCEPTION_DETECTED, e.Exception );
                 }
 
                 MessageBox.Show( e.Exception.Message, "エラー" );

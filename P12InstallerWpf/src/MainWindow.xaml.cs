@@ -103,7 +103,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
             }
             finally
             {
@@ -141,7 +141,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     _msg = new StringBuilder();
                     _msg.AppendLine("プロキシの設定を自動で読み込めませんでした。").Append("手動でのプロキシ設定が必要になる可能性があります。");
                     TxtStatus.Text += GetMessage(_msg.ToString(), true);
-                    MessageForm.ShowDialog(this, "エラー", _msg.ToString(),
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else
@@ -173,7 +173,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     _msg.AppendLine("このアプリケーションを起動するには、").Append(".NET Framework 4.6.2 以降のバージョンをインストールしてください。");
                     TxtStatus.Text += _msg.ToString();
                     Logger.Output.Info(_msg.ToString());
-                    MessageForm.ShowDialog(this, "エラー", _msg.ToString(),
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     Close();
                     return;
@@ -207,8 +207,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
@@ -226,7 +226,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 throw;
             }
         }
@@ -243,7 +243,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 throw;
             }
         }
@@ -266,12 +266,12 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     // OpenLogDir and DownloadLogButton_Click read the log path from this
                     // TextBlock. They sit on this tab, so the path is always filled in before they
                     // can be clicked.
-                    AboutLogDir.Text = Path.Combine(CommonFunc.GetAppRootDir(), "log");
+                    AboutLogDir.Text = Path.Combine(CommonFunc.GetAppRootDir(), Config.LOG_FOLDER_NAME);
                 }
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 throw;
             }
         }
@@ -290,7 +290,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 throw;
             }
         }
@@ -421,8 +421,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
@@ -459,7 +459,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 {
                     msg = new StringBuilder();
                     msg.Append("旧バージョンの「obronex証明書インストーラー」が見つからないため起動できません。");
-                    MessageForm.ShowDialog(this, "エラー", msg.ToString(),
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -481,8 +481,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                         .AppendLine()
                         .AppendLine("何度かお試しいただき、それでも起動しない場合は、")
                         .Append("大変お手数をお掛けしますが、obronexサポートデスクまでご連絡ください。");
-                    Logger.Output.Fatal("[Exception detected]", ex);
-                    MessageForm.ShowDialog(this, "エラー", msg.ToString(),
+                    Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -492,8 +492,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
@@ -512,7 +512,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
         private string GetPrevVersionAppPath()
         {
             // カレントからアーカイブフォルダのパスを取得
-            string strArchiveDir = Path.Combine(CommonFunc.GetAppRootDir(), "archive");
+            string strArchiveDir = Path.Combine(CommonFunc.GetAppRootDir(), Config.PAST_VERSION_APP_FOLDER_NAME);
             // アーカイブフォルダから旧バージョンの「renvavia.exe」のパスを取得
             string strPrevVersionApp = "renvavia.exe";
             // The old version is expected at "archive\renvavia.exe" under the application root.
@@ -626,8 +626,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 }
                 catch (Exception ex)
                 {
-                    Logger.Output.Fatal("[Exception detected]", ex);
-                    MessageForm.ShowDialog(this, "エラー", ex.Message,
+                    Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -670,8 +670,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -826,8 +826,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -850,8 +850,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -954,7 +954,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     _strMsg = "インストールキーを正しく入力してください。";
                     TxtStatus.Text += GetMessage(_strMsg, true);
                     TxtStatus.ScrollToEnd();
-                    MessageForm.ShowDialog(this, "エラー", _strMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _strMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
 
                     return;
@@ -1039,7 +1039,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 {
                     Logger.Output.Info("_p.GetP12:" + errMsg);
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", errMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, errMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     // This matches on the wording of the message returned by GetP12. If that text
                     // changes, focus no longer jumps to the proxy user box.
@@ -1060,7 +1060,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     TxtStatus.ScrollToEnd();
                     // errMsg is empty on this path, so only the generic failure line is added.
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", _strMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _strMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1086,7 +1086,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 {
                     Logger.Output.Info("p12Data is null." + errMsg);
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", errMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, errMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1109,7 +1109,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 {
                     Logger.Output.Info("serialNumber is null." + errMsg);
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", errMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, errMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1131,7 +1131,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     TxtStatus.Text += GetMessage(_strMsg, true);
                     TxtStatus.ScrollToEnd();
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", _strMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _strMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1155,7 +1155,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     TxtStatus.Text += GetMessage(_strMsg, true);
                     TxtStatus.ScrollToEnd();
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", _strMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _strMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1184,7 +1184,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     TxtStatus.Text += GetMessage(_strMsg, true);
                     TxtStatus.ScrollToEnd();
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", _strMsg,
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _strMsg,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1213,7 +1213,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                     TxtStatus.Text += GetMessage(_strMsg, true);
                     TxtStatus.ScrollToEnd();
                     ShowRegistFailedMsg(errMsg);
-                    MessageForm.ShowDialog(this, "エラー", _msg.ToString(),
+                    MessageForm.ShowDialog(this, MessageForm.TITLE_E, _msg.ToString(),
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1221,7 +1221,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 _strMsg = "証明書のインストールが完了しました。";
                 TxtStatus.Text += GetMessage(_strMsg, true);
                 TxtStatus.ScrollToEnd();
-                MessageForm.ShowDialog(this, "お知らせ", _strMsg,
+                MessageForm.ShowDialog(this, MessageForm.TITLE_I, _strMsg,
                     MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // Set before the controls are switched, so the finally block keeps the install
@@ -1259,8 +1259,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
@@ -1322,8 +1322,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -1343,8 +1343,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
-                MessageForm.ShowDialog(this, "エラー", ex.Message,
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
+                MessageForm.ShowDialog(this, MessageForm.TITLE_E, ex.Message,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -142,7 +142,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }
@@ -158,7 +158,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }
@@ -176,7 +176,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }
@@ -191,7 +191,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }
@@ -206,7 +206,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }
@@ -221,7 +221,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             }
             catch (Exception ex)
             {
-                Logger.Output.Fatal("[Exception detected]", ex);
+                Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
                 // 例外の再スロー（ 注：呼び出し元にて必ず write-log 操作を行って下さい )
                 throw ex;
             }

@@ -43,7 +43,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             {
                 Logger.Output.Info("false");
                 MessageForm.ShowDialog(window,
-                    "エラー",
+                    MessageForm.TITLE_E,
                     "インターネットに接続してください。",
                     MessageBoxButton.OK,
                     MessageBoxImage.Hand);
@@ -74,7 +74,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             // Reached only when no interface is listed at all.
             Logger.Output.Info("false");
             MessageForm.ShowDialog(window,
-                    "エラー",
+                    MessageForm.TITLE_E,
                     "MACアドレスが取得できません。",
                     MessageBoxButton.OK,
                     MessageBoxImage.Hand);

@@ -875,7 +875,7 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
         /// </summary>
         private void OutputSocketExceptionLog(SocketException ex)
         {
-            Logger.Output.Fatal("[Exception detected]", ex);
+            Logger.Output.Fatal(Logger.EXCEPTION_DETECTED, ex);
             Logger.Output.Info("SocketException.ErrorCode:" + ex.ErrorCode.ToString());
             Logger.Output.Info("SocketException.HelpLink:" + ex.HelpLink);
             Logger.Output.Info("SocketException.HResult:" + ex.HResult.ToString());
