@@ -283,7 +283,7 @@ namespace jp.co.obronex.clientApp.common
                     // mode.
                     space.IsNetwork = IsNetworkByIniFile();
                     // 読み込んだAppSettings型の値（XMLシリアライズファイルの内容）をreturnする
-                    return (AppSettings)space;
+                    return space;
                 }
             }
             else

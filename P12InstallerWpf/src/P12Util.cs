@@ -117,11 +117,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 return false;
             }
 
-            var enumerator = certificates.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (var foundCert in certificates)
             {
-                var foundCert = enumerator.Current;
-
                 // A match needs the issuer to contain this CN and the serial string to equal
                 // serialNumber exactly, using a case-sensitive comparison.
                 if (foundCert.Issuer.Contains("CN=obronex_2048bit_ca") && foundCert.SerialNumber == serialNumber)

@@ -142,7 +142,6 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                 // 目的のページ
                 string destUrl = "https://issue.p12-issuer.example";
                 Logger.Output.Info("DestUrl:" + destUrl);
-                WebRequest req = WebRequest.Create(destUrl);
 
                 // The result is treated as a ';'-separated list of "host:port". Only the first
                 // entry is used, e.g. "a:8080;b:3128" gives "a" and 8080.
@@ -300,8 +299,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
             qstr = Uri.EscapeUriString(qstr);
             Logger.Output.Info("HostName:" + _hostName);
             Logger.Output.Info("Page:" + page);
-            // The password is masked in the log. The request line logged at 413 is masked the same
-            // way.
+            // The password is masked in the log. The request line logged after it is sent is
+            // masked the same way.
             Logger.Output.Info("qstr:" + qstr.Replace(_pswd, "********"));
 
             try
