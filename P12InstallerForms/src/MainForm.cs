@@ -393,25 +393,25 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 				txtStatus.Update();
 
 				// p12ファイル取得
-				int iDataLenLeft = 0;
-				// Both GetFileData calls take the same p12 and iDataLenLeft. The second call
+				int offset = 0;
+				// Both GetFileData calls take the same p12 and offset. The second call
 				// relies on the value the first leaves behind, so they must stay in this order and
 				// share the variable.
-				byte[] bufFileData = _p.GetFileData(p12, ref iDataLenLeft, ref strMsg);
+				byte[] bufFileData = _p.GetFileData(p12, ref offset, ref strMsg);
 				if (bufFileData == null) {
 					ShowRegistFailedMsg(strMsg);
 					return;
 				}
 
 				// 自分の身分証明書をストアに登録
-				string my = P12Util.RegistP12(bufFileData, _p.GetPasswd(), ref strMsg);
-				if (my == null) {
+				string serialNumber = P12Util.RegistP12(bufFileData, _p.GetPasswd(), ref strMsg);
+				if (serialNumber == null) {
 					ShowRegistFailedMsg(strMsg);
 					return;
 				}
 
 				// ルート証明書取得
-				byte[] bufRootFile = _p.GetFileData(p12, ref iDataLenLeft, ref strMsg);
+				byte[] bufRootFile = _p.GetFileData(p12, ref offset, ref strMsg);
 				if (bufRootFile == null) {
 					txtStatus.Text += "[エラー10] 通信エラー。ルート証明書が取得できません。" + Environment.NewLine;
 					ShowRegistFailedMsg(strMsg);
@@ -425,14 +425,14 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer {
 					return;
 				}
 				// 自分の身分証明書がストアに登録されているか確認
-				if (!P12Util.HasMyCert(my)) {
+				if (!P12Util.HasMyCert(serialNumber)) {
 					txtStatus.Text += "[エラー09] 証明書ストアに自分の鍵が登録できません。" + Environment.NewLine;
 					ShowRegistFailedMsg(strMsg);
 					return;
 				}
 
 				// ssl-connect
-				if (!_p.ConnSslToObronex(my, false)) {
+				if (!_p.ConnSslToObronex(serialNumber, false)) {
 					txtStatus.Text += "[エラー08] obronexサイトに接続できません。" + Environment.NewLine;
 					ShowRegistFailedMsg(strMsg);
 					return;

@@ -108,32 +108,32 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
                         {
                             PanelOK.Visibility = Visibility.Visible;
                             PanelOKCancel.Visibility = Visibility.Collapsed;
-                            PanelYseNo.Visibility = Visibility.Collapsed;
-                            PanelYseNoCancel.Visibility = Visibility.Collapsed;
+                            PanelYesNo.Visibility = Visibility.Collapsed;
+                            PanelYesNoCancel.Visibility = Visibility.Collapsed;
                         }
                         break;
                     case MessageBoxButton.OKCancel:
                         {
                             PanelOK.Visibility = Visibility.Collapsed;
                             PanelOKCancel.Visibility = Visibility.Visible;
-                            PanelYseNo.Visibility = Visibility.Collapsed;
-                            PanelYseNoCancel.Visibility = Visibility.Collapsed;
+                            PanelYesNo.Visibility = Visibility.Collapsed;
+                            PanelYesNoCancel.Visibility = Visibility.Collapsed;
                         }
                         break;
                     case MessageBoxButton.YesNo:
                         {
                             PanelOK.Visibility = Visibility.Collapsed;
                             PanelOKCancel.Visibility = Visibility.Collapsed;
-                            PanelYseNo.Visibility = Visibility.Visible;
-                            PanelYseNoCancel.Visibility = Visibility.Collapsed;
+                            PanelYesNo.Visibility = Visibility.Visible;
+                            PanelYesNoCancel.Visibility = Visibility.Collapsed;
                         }
                         break;
                     case MessageBoxButton.YesNoCancel:
                         {
                             PanelOK.Visibility = Visibility.Collapsed;
                             PanelOKCancel.Visibility = Visibility.Collapsed;
-                            PanelYseNo.Visibility = Visibility.Collapsed;
-                            PanelYseNoCancel.Visibility = Visibility.Visible;
+                            PanelYesNo.Visibility = Visibility.Collapsed;
+                            PanelYesNoCancel.Visibility = Visibility.Visible;
                         }
                         break;
                     default:
@@ -235,8 +235,8 @@ namespace jp.co.obronex.clientApp.presentation.p12Installer
 
             PanelOK.Visibility = Visibility.Visible;
             PanelOKCancel.Visibility = Visibility.Collapsed;
-            PanelYseNo.Visibility = Visibility.Collapsed;
-            PanelYseNoCancel.Visibility = Visibility.Collapsed;
+            PanelYesNo.Visibility = Visibility.Collapsed;
+            PanelYesNoCancel.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
