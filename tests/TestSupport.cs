@@ -142,7 +142,7 @@ namespace Tests
         /// <summary>A client certificate issued by the CA as PKCS#12 with the password.</summary>
         public static byte[] P12(string password)
         {
-            var key = new RSACryptoServiceProvider(2048);
+            RSA key = P12ServerStandIn.Program.MakeKey();
             byte[] der = P12ServerStandIn.Program.MakeCertificate("CN=obronex client", key, CA, CaKey, false, null);
             return P12ServerStandIn.Program.MakePkcs12(der, key, password);
         }

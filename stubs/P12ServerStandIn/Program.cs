@@ -56,7 +56,7 @@ namespace P12ServerStandIn
             byte[] ca = MakeCertificate(caName, caKey, caName, caKey, true, null);
             foreach (string host in new[] { ISSUE_HOST, VERIFY_HOST })
             {
-                var key = new RSACryptoServiceProvider(2048);
+                RSA key = MakeKey();
                 byte[] der = MakeCertificate("CN=" + host, key, caName, caKey, false, host);
                 _serverCerts[host] = new X509Certificate2(MakePkcs12(der, key, "standin"), "standin");
             }
@@ -70,6 +70,24 @@ namespace P12ServerStandIn
             {
                 TcpClient client = listener.AcceptTcpClient();
                 new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>
+        /// A 2048-bit RSA key none of whose private parameters D, DP, DQ and InverseQ starts with
+        /// a zero byte: Mono's TLS loses the private key of some keys that do (mono-notes).
+        /// </summary>
+        public static RSA MakeKey()
+        {
+            while (true)
+            {
+                var key = new RSACryptoServiceProvider(2048);
+                RSAParameters p = key.ExportParameters(true);
+                if (p.D[0] != 0 && p.DP[0] != 0 && p.DQ[0] != 0 && p.InverseQ[0] != 0)
+                {
+                    return key;
+                }
+                key.Dispose();
             }
         }
 
